@@ -127,8 +127,8 @@ internal sealed class VitalsBar : MonoBehaviour
 
         Image? outline = FindImage(source.transform, "OutlineMask/Outline/OutlineImage");
         if (outline == null) missing.Add("outline color");
-        Color back = outline != null ? outline.color : new Color(0f, 0f, 0f, 0.85f);
-        back.a = 1f;
+        Color rim = outline != null ? outline.color : new Color(0f, 0f, 0f, 0.85f);
+        rim.a = 1f;
         Color surround = source.defaultBackingColor;
         surround.a = 1f;
 
@@ -136,19 +136,19 @@ internal sealed class VitalsBar : MonoBehaviour
         // placed inside it.
         root = NewRect("TeamVitals", transform, new Vector2(Width, Height));
 
-        CopyShape(NewImage("Rim", root, new Vector2(Width + Border * 2, Height + Border * 2), back),
+        CopyShape(NewImage("Rim", root, new Vector2(Width + Border * 2, Height + Border * 2), rim),
             backing, cornerScale);
 
-        Image stamina = NewImage("Back", root, new Vector2(Width, Height), surround);
-        CopyShape(stamina, backing, cornerScale);
+        Image back = NewImage("Back", root, new Vector2(Width, Height), surround);
+        CopyShape(back, backing, cornerScale);
         // The backing is drawn and also clips its children, so segments and the health fill keep
         // its rounded shape.
-        stamina.gameObject.AddComponent<Mask>().showMaskGraphic = true;
+        back.gameObject.AddComponent<Mask>().showMaskGraphic = true;
 
-        RectTransform backingRect = stamina.rectTransform;
-        Image missingHealth = NewImage("Health", backingRect, new Vector2(Width, Height), fill);
-        CopyShape(missingHealth, staminaFill, cornerScale);
-        health = missingHealth.rectTransform;
+        RectTransform backingRect = back.rectTransform;
+        Image healthFill = NewImage("Health", backingRect, new Vector2(Width, Height), fill);
+        CopyShape(healthFill, staminaFill, cornerScale);
+        health = healthFill.rectTransform;
         // With a left pivot placed at the backing's left edge (-55), the fill grows rightwards as
         // its width rises.
         health.pivot = new Vector2(0f, 0.5f);
