@@ -219,7 +219,6 @@ internal sealed class VitalsBar : MonoBehaviour
         for (int i = 0; i < parts.Count; i++)
             values[i] = parts[i].IsPetrify ? character.data.petrifyAmount / 100f
                 : character.refs.afflictions.GetCurrentStatus(parts[i].Type);
-        float injuries = character.refs.afflictions.statusSum;
 
         // The bar sits just above the top centre of the name text, and the icon row above
         // the bar.
@@ -258,9 +257,9 @@ internal sealed class VitalsBar : MonoBehaviour
         }
 
         // Health fills from the left and is capped at the width the segments leave free, so the
-        // two never overlap. For example, injuries of 0.4 give 66, and a sweep of 60 cuts that to
-        // 50.
-        health.sizeDelta = new Vector2(Mathf.Clamp(Width * (1f - injuries), 0f, Width - swept), Height);
+        // two never overlap. For example, a status sum of 0.4 gives 66, and a sweep of 60 cuts that
+        // to 50.
+        health.sizeDelta = new Vector2(Mathf.Clamp(Width * (1f - character.refs.afflictions.statusSum), 0f, Width - swept), Height);
 
         // The active icons are centred in their row.
         float pitch = IconSize + Gap;
